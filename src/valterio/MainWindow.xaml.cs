@@ -175,7 +175,16 @@ namespace valterio
                 }
 
                 // 开始下载并异步解压
-                await DownloadAndExtractAsync(url, savePath);
+                try
+                {
+                    await DownloadAndExtractAsync(url, savePath);
+                }
+                catch (HttpRequestException ex)
+                {
+                    MessageBox.Show("下载失败：" + ex.Message);
+                    Close();
+                    return;
+                }
                 setVisibility();
 
                 // 记录最新下载的文件名
@@ -192,7 +201,7 @@ namespace valterio
             // 开始下载文件
             using (var request = new HttpRequestMessage(HttpMethod.Get, url))
             using (var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
-            using (var stream = await response.Content.ReadAsStreamAsync())
+            using (var stream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
             using (var fileStream = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 var totalRead = 0L;
