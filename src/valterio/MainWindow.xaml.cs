@@ -72,10 +72,10 @@ namespace valterio
             _browserWindow.Owner = this;
             if (_browserWindow != null)
             {
-                double tryLeft = 353;
-                double tryTop = 226;
-                _browserWindow.Left = this.Left + tryLeft;
-                _browserWindow.Top = this.Top + tryTop;
+                double offsetLeft = 353;
+                double offsetTop = 226;
+                _browserWindow.Left = this.Left + offsetLeft;
+                _browserWindow.Top = this.Top + offsetTop;
             }
         }
 
@@ -255,10 +255,10 @@ namespace valterio
             base.OnLocationChanged(e);
             if (_browserWindow != null)
             {
-                double tryLeft = 353;
-                double tryTop = 226;
-                _browserWindow.Left = this.Left + tryLeft;
-                _browserWindow.Top = this.Top + tryTop;
+                double offsetLeft = 353;
+                double offsetTop = 226;
+                _browserWindow.Left = this.Left + offsetLeft;
+                _browserWindow.Top = this.Top + offsetTop;
             }
         }
 
@@ -266,10 +266,10 @@ namespace valterio
         {
             if (_browserWindow != null)
             {
-                double tryLeft = 353;
-                double tryTop = 226;
-                _browserWindow.Left = this.Left + tryLeft;
-                _browserWindow.Top = this.Top + tryTop;
+                double offsetLeft = 353;
+                double offsetTop = 226;
+                _browserWindow.Left = this.Left + offsetLeft;
+                _browserWindow.Top = this.Top + offsetTop;
             }
         }
 
