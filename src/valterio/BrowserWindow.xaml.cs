@@ -16,7 +16,7 @@ namespace valterio
             InitializeComponent();
             ShowInTaskbar = false;
             // 订阅 WebBrowser 控件的 Navigated 事件
-            webBrowser1.Navigated += new NavigatedEventHandler(WebBrowser1_Navigated);
+            webBrowser1.Navigated += WebBrowser1_Navigated;
         }
 
         private void WebBrowser1_Navigated(object sender, NavigationEventArgs e)

@@ -126,14 +126,8 @@ namespace valterio
                 Directory.CreateDirectory(savePath);
             }
 
-            // 从 URL 中推导出压缩包的名称，保存到本地
-            string zipFileName = System.IO.Path.GetFileName(new Uri(url).AbsolutePath);
-            string zipPath = System.IO.Path.Combine(savePath, zipFileName);
-
             string folderName = System.IO.Path.GetFileNameWithoutExtension(new Uri(url).AbsolutePath);
-            string directoryPath = System.IO.Path.Combine(savePath, folderName);
-
-            _directoryPath = directoryPath;
+            _directoryPath = System.IO.Path.Combine(savePath, folderName);
 
             // 检查下载状态记录文件
             
@@ -214,7 +208,6 @@ namespace valterio
                     totalRead += read;
 
                     // 更新进度
-                    var progressPercent = totalRead * 100d / response.Content.Headers.ContentLength.GetValueOrDefault();
                     UpdateProgress(totalRead, response.Content.Headers.ContentLength.GetValueOrDefault());
 
                     if (read == 0)
